@@ -73,6 +73,7 @@ namespace Sage50c
                 core_settings = new S50cCore18.GlobalSettingsClass();
                 print_settings = new S50cPrint18.GlobalSettingsClass();
                 bl_settings = new S50cBL18.GlobalSettingsClass();
+                system_settings.WarningMessage += Mensagens_Aviso;
 
                 // Inicializar a API
                 if (oApi.Initialize(sAppOwner, KappsUtils.cAppUtils.CODIGO_EMPRESA) != 0)
