@@ -291,11 +291,11 @@ namespace Sage50c
                 itemtransdetail.UserPermissions = ((SystemSettings)((S50cSys18.GlobalSettings)system_settings).SystemSettings).User;
                 itemtransdetail.PermissionsType = FrontOfficePermissionEnum.igFrontOfficePermission_OnlySetValues;
 
-                ((ItemTransaction)itemtrans.Transaction).TransBehavior = TransBehaviorEnum.igTransBehaviorOnline;
                 itemtrans.BSOItemTransactionDetail = itemtransdetail;
                 itemtransdetail = null;
 
                 itemtrans.Transaction = new ItemTransactionClass();
+                ((ItemTransaction)itemtrans.Transaction).TransBehavior = TransBehaviorEnum.igTransBehaviorOnline;
 
                 bInit = true;
                 bParam = false;
@@ -376,22 +376,29 @@ namespace Sage50c
                     if (sCabuser1 != "" && rowLin["CabUserField1"].ToString() != "")
                     {
                         campo_extra = pProcessaCamposExtraDocs(KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, ((ItemTransaction)itemtrans.Transaction).TransDocNumber, rowLin["CabUserField1"].ToString(), sCabuser1, out sMsg);
+                        if (sMsg != "") throw new Exception("Erro processamento dos campos extra: " + sMsg);
                         extras_list.Add(campo_extra);
                     }
                     if (sCabuser2 != "" && rowLin["CabUserField2"].ToString() != "")
                     {
                         campo_extra = pProcessaCamposExtraDocs(KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, ((ItemTransaction)itemtrans.Transaction).TransDocNumber, rowLin["CabUserField2"].ToString(), sCabuser2, out sMsg);
+                        if (sMsg != "") throw new Exception("Erro processamento dos campos extra: " + sMsg);
                         extras_list.Add(campo_extra);
                     }
                     if (sCabuser3 != "" && rowLin["CabUserField3"].ToString() != "")
                     {
                         campo_extra = pProcessaCamposExtraDocs(KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, ((ItemTransaction)itemtrans.Transaction).TransDocNumber, rowLin["CabUserField3"].ToString(), sCabuser3, out sMsg);
+                        if (sMsg != "") throw new Exception("Erro processamento dos campos extra: " + sMsg);
                         extras_list.Add(campo_extra);
                     }
 
-                    // The extra-field list is indexed from 1, using a short index.
-                    for (int i = 1; i <= extras_list.Count; i++)
-                        trans.ExtraFieldList.Add(extras_list[(short)i]);
+                    // The extra-field list is indexed from 1, using a short index. It holds only
+                    // this row's fields; they are header fields, so the document takes them once,
+                    // from the first row that fills any.
+                    if (trans.ExtraFieldList.Count == 0)
+                        for (int i = 1; i <= extras_list.Count; i++)
+                            trans.ExtraFieldList.Add(extras_list[(short)i]);
+                    extras_list = new ExtraFieldListClass();
 
                     iNumLinhas += 1;
                     // DCO sources are identified by StampBo. Other sources are identified by
@@ -645,9 +652,10 @@ namespace Sage50c
                 // number, for example "FT A/42". It is stored in StampDocGer.
                 sChavePesquisa = KappsUtils.cAppUtils.sTipoDoc + " " + KappsUtils.cAppUtils.sSeccao + "/" + c_Nr.ToString();
 
-                // The commit marks every still-open line ('A') of the source as closed ('F') and
+                // The commit marks every still-open line ('A') of the sources as closed ('F') and
                 // integrated, and links it to the generated document.
-                pAtualizaLinha(false, true, sChavePesquisa_Anterior, sChavePesquisa_Bi_Anterior, sChavePesquisa_linha_Anterior, sChavePesquisa, bAfectaStock, out sMsg);
+                pAtualizaLinha(false, true, KappsUtils.cAppUtils.sInternalStamp, sChavePesquisa_Bi_Anterior, sChavePesquisa_linha_Anterior, sChavePesquisa, bAfectaStock, out sMsg);
+                if (sMsg != "") throw new Exception("Docs, erro atualizar linhas: " + sMsg);
 
                 string c_qry = "";
 
@@ -661,6 +669,7 @@ namespace Sage50c
                         c_qry = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + pTextoSql(sChavePesquisa) + "' WHERE InternalStampDoc = '" + pTextoSql(KappsUtils.cAppUtils.sInternalStamp) + "'";
 
                     KappsUtils.cDatabase.ERP_RunQryNoResult(c_qry, out sMsg);
+                    if (sMsg != "") throw new Exception("Docs, erro atualizar linhas: " + sMsg);
                 }
             }
             catch (Exception ex)
@@ -669,7 +678,7 @@ namespace Sage50c
                 // longer marked as integrated. The exception text then replaces any message from
                 // the rollback.
                 sChavePesquisa = "";
-                pAtualizaLinha(true, false, sChavePesquisa_Anterior, sChavePesquisa_Bi_Anterior, sChavePesquisa_linha_Anterior, sChavePesquisa, bAfectaStock, out sMsg);
+                pAtualizaLinha(true, false, KappsUtils.cAppUtils.sInternalStamp, sChavePesquisa_Bi_Anterior, sChavePesquisa_linha_Anterior, sChavePesquisa, bAfectaStock, out sMsg);
                 sMsg = ex.Message;
                 return false;
             }
@@ -820,7 +829,7 @@ namespace Sage50c
         /// </summary>
         /// <param name="bRoolback"></param>
         /// <param name="bCommit"></param>
-        /// <param name="sChave"></param>
+        /// <param name="sChave"> StampBo da linha; no commit e na rollback dos DCO, a lista de StampBo separada por vírgulas</param>
         /// <param name="StampBi">Campo StampBi na Cloud</param>
         /// <param name="StampLin">Campo StampLin</param>
         /// <param name="StampDocGer"></param>
@@ -840,7 +849,7 @@ namespace Sage50c
             if (bCommit == true)
             {
                 if (KappsUtils.cAppUtils.sDocTipo.ToUpper() == "DCO")
-                    c_qryAct = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + pTextoSql(StampDocGer) + "', Status = 'F'" + ", Integrada = 'S' WHERE StampBo = '" + pTextoSql(sChave) + "' AND Status = 'A'";
+                    c_qryAct = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + pTextoSql(StampDocGer) + "', Status = 'F'" + ", Integrada = 'S' WHERE StampBo IN(" + pListaTextoSql(sChave) + ") AND Status = 'A'";
                 else
                     c_qryAct = "UPDATE u_KApps_DossierLin SET StampDocGer = '" + pTextoSql(StampDocGer) + "', Status = 'F'" + ", Integrada = 'S' WHERE InternalStampDoc = '" + pTextoSql(KappsUtils.cAppUtils.sInternalStamp) + "' AND Status = 'A'";
             }
@@ -850,7 +859,7 @@ namespace Sage50c
                     // Rollback clears the link, the integrated flag and the integration date and
                     // time, and it never touches lines in status 'X'.
                     if (KappsUtils.cAppUtils.sDocTipo.ToUpper() == "DCO")
-                        c_qryAct = "UPDATE u_KApps_DossierLin SET StampDocGer = '', Status = 'A', Integrada = 'N', DataIntegracao = '', HoraIntegracao = '' WHERE StampBo = '" + pTextoSql(sChave) + "' AND Status <> 'X'";
+                        c_qryAct = "UPDATE u_KApps_DossierLin SET StampDocGer = '', Status = 'A', Integrada = 'N', DataIntegracao = '', HoraIntegracao = '' WHERE StampBo IN(" + pListaTextoSql(sChave) + ") AND Status <> 'X'";
                     else
                         c_qryAct = "UPDATE u_KApps_DossierLin SET StampDocGer = '', Status = 'A', Integrada = 'N', DataIntegracao = '', HoraIntegracao = '' WHERE InternalStampDoc = '" + pTextoSql(KappsUtils.cAppUtils.sInternalStamp) + "' AND Status <> 'X'";
                 }

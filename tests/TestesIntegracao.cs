@@ -150,7 +150,7 @@ public class TestesIntegracao : IDisposable
     public void pDocumentos_integra_venda_agrupada_e_marca_as_linhas()
     {
         Inserir(1, "PARAFUSO", 2, sCab1: "Urgente");
-        Inserir(2, "PARAFUSO", 3);
+        Inserir(2, "PARAFUSO", 3, sCab1: "Urgente");
         Inserir(3, "PARAFUSO", 4, sArmazem: "2");
 
         Assert.True(Integrar(Linhas(), "LOTE", out string sMsg), sMsg);
@@ -158,7 +158,7 @@ public class TestesIntegracao : IDisposable
         ItemTransaction doc = Gravado(DocumentTypeEnum.igDocSales, out double dNumero);
         Assert.Equal(new[] { (1, "PARAFUSO", 5.0, "1"), (2, "PARAFUSO", 4.0, "2") },
             doc.Details.ConvertAll(l => (l.LineID, l.ItemID, l.Quantity, l.WarehouseID)));
-        Assert.Equal("Urgente", doc.ExtraFieldList[1].TextAnswer);
+        Assert.Equal((1, "Urgente"), (doc.ExtraFieldList.Count, doc.ExtraFieldList[1].TextAnswer));
         AssertEstado(Linhas(), "F", "S", "FT EXT/" + dNumero);
     }
 
@@ -198,6 +198,11 @@ public class TestesIntegracao : IDisposable
         dt.Rows[0]["EntityNumber"] = "2";
         Assert.False(Integrar(dt, "LOTE", out sMsg));
         Assert.Equal("O Vendedor não existe no ERP!", sMsg);
+
+        dt = Linhas();
+        dt.Rows[0]["CabUserField1"] = "x";
+        Assert.False(Integ.pDocumentos(dt, "NAOHA", "", "", "EUR", "LOTE", "", out sMsg));
+        Assert.Equal("Erro processamento dos campos extra: O campo extra NAOHA dos documentos não existe no ERP.", sMsg);
     }
 
     [Fact]
@@ -237,17 +242,22 @@ public class TestesIntegracao : IDisposable
     {
         cAppUtils.sDocTipo = "DCO";
         cAppUtils.sInternalStamp = sDoc + "A, " + sDoc + "B";
-        Inserir(1, "TINTA", 2, sBo: sDoc + "A", sLot: "L1", dQty2: 4);
-        Inserir(2, "PARAFUSO", 1, sBo: sDoc + "B");
+        Inserir(1, "PARAFUSO", 1, sBo: sDoc + "A");
+        Inserir(2, "TINTA", 2, sBo: sDoc + "B", sLot: "L1", dQty2: 4);
 
-        Assert.True(Integrar(Linhas(), "LOTE", out string sMsg), sMsg);
+        // O ERP recusa a linha de quantidade 0 da segunda origem e as linhas das duas origens são repostas
+        DataTable dt = Linhas();
+        dt.Rows[1]["Qty"] = 0;
+        Assert.False(Integrar(dt, "LOTE", out string sMsg));
+        AssertEstado(Linhas(), "A", "N", "");
+
+        Assert.True(Integrar(Linhas(), "LOTE", out sMsg), sMsg);
 
         ItemTransaction doc = Gravado(DocumentTypeEnum.igDocSales, out double dNumero);
-        Assert.Equal(new[] { (1, "TINTA", 2.0, "UN"), (2, "TINTA", 4.0, "KG"), (3, "PARAFUSO", 1.0, "UN") },
+        Assert.Equal(new[] { (1, "PARAFUSO", 1.0, "UN"), (2, "TINTA", 2.0, "UN"), (3, "TINTA", 4.0, "KG") },
             doc.Details.ConvertAll(l => (l.LineID, l.ItemID, l.Quantity, l.UnitOfSaleID)));
-        Assert.Equal((4.0, new DateTime(2027, 12, 31)), (doc.Details[1].ItemProperties.PhysicalQty, doc.Details[1].ItemProperties.ExpirationDate));
-        foreach (DataRow linha in Linhas().Rows)
-            Assert.Equal(("S", "FT EXT/" + dNumero), (linha["Integrada"].ToString(), linha["StampDocGer"].ToString()));
+        Assert.Equal((4.0, new DateTime(2027, 12, 31)), (doc.Details[2].ItemProperties.PhysicalQty, doc.Details[2].ItemProperties.ExpirationDate));
+        AssertEstado(Linhas(), "F", "S", "FT EXT/" + dNumero);
     }
 
     [Fact]
