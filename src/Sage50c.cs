@@ -262,19 +262,19 @@ namespace Sage50c
                     throw new Exception("Documento sem linhas");
 
                 // Validar documentos
-                if (!((DocumentList)((ConfWorkstation)((SystemSettings)((S50cSys18.GlobalSettings)system_settings).SystemSettings).
+                if (!((DocumentList)((ConfWorkstation)((SystemSettings)system_settings.SystemSettings).
                       WorkstationInfo).Document).IsInCollection(KappsUtils.cAppUtils.sTipoDoc))
                     throw new Exception(string.Format("O documento {0} não existe ou não foi preenchido corretamente", KappsUtils.cAppUtils.sTipoDoc));
 
 
-                Document doc = ((DocumentList)((ConfWorkstation)((SystemSettings)((S50cSys18.GlobalSettings)system_settings).SystemSettings).WorkstationInfo).Document)[KappsUtils.cAppUtils.sTipoDoc];
+                Document doc = ((DocumentList)((ConfWorkstation)((SystemSettings)system_settings.SystemSettings).WorkstationInfo).Document)[KappsUtils.cAppUtils.sTipoDoc];
 
-                if (!((DocumentsSeriesList)((SystemSettings)((S50cSys18.GlobalSettings)system_settings).SystemSettings).DocumentSeries).IsInCollection(KappsUtils.cAppUtils.sSeccao))
+                if (!((DocumentsSeriesList)((SystemSettings)system_settings.SystemSettings).DocumentSeries).IsInCollection(KappsUtils.cAppUtils.sSeccao))
                     throw new Exception(string.Format("A série {0} não existe ou não foi preenchida corretamente", KappsUtils.cAppUtils.sSeccao));
 
                 // Only an external series accepts a document number given from outside, and line
                 // 295 assigns that number itself.
-                if (((DocumentsSeries)((DocumentsSeriesList)((SystemSettings)((S50cSys18.GlobalSettings)system_settings).SystemSettings).DocumentSeries)[KappsUtils.cAppUtils.sSeccao]).SeriesType != SeriesTypeEnum.igSeriesTypeExternal)
+                if (((DocumentsSeries)((DocumentsSeriesList)((SystemSettings)system_settings.SystemSettings).DocumentSeries)[KappsUtils.cAppUtils.sSeccao]).SeriesType != SeriesTypeEnum.igSeriesTypeExternal)
                     throw new Exception(string.Format("A série {0} não está configurada para ser externa", KappsUtils.cAppUtils.sSeccao));
 
                 DocumentTypeEnum DocumentType = unchecked((DocumentTypeEnum)(-1));
@@ -288,14 +288,14 @@ namespace Sage50c
 
                 BSOItemTransactionDetail itemtransdetail = new BSOItemTransactionDetailClass();
                 itemtransdetail.TransactionType = DocumentType;
-                itemtransdetail.UserPermissions = ((SystemSettings)((S50cSys18.GlobalSettings)system_settings).SystemSettings).User;
+                itemtransdetail.UserPermissions = ((SystemSettings)system_settings.SystemSettings).User;
                 itemtransdetail.PermissionsType = FrontOfficePermissionEnum.igFrontOfficePermission_OnlySetValues;
 
                 itemtrans.BSOItemTransactionDetail = itemtransdetail;
                 itemtransdetail = null;
 
                 itemtrans.Transaction = new ItemTransactionClass();
-                ((ItemTransaction)itemtrans.Transaction).TransBehavior = TransBehaviorEnum.igTransBehaviorOnline;
+                itemtrans.Transaction.TransBehavior = TransBehaviorEnum.igTransBehaviorOnline;
 
                 bInit = true;
                 bParam = false;
@@ -304,27 +304,27 @@ namespace Sage50c
                 // The next number is read as the last number of this document and series plus one,
                 // so a last number of 41 gives 42. It is set by hand, which is why the series must
                 // be external.
-                double c_Nr = ((DSODocument)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).DocumentProvider).GetLastDocNumber(DocumentType, KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, ref docconfid) + 1;
-                ((ItemTransaction)itemtrans.Transaction).TransDocNumber = c_Nr;
+                double c_Nr = ((DSODocument)((DSOFactory)dl_settings.DSOCache).DocumentProvider).GetLastDocNumber(DocumentType, KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, ref docconfid) + 1;
+                itemtrans.Transaction.TransDocNumber = c_Nr;
 
                 trans = itemtrans.Transaction;
                 if (trans == null)
                     throw new Exception(string.Format("Não foi possível inicializar o documento {0} da série {1} número {2}", KappsUtils.cAppUtils.sTipoDoc, KappsUtils.cAppUtils.sSeccao, c_Nr));
-                itemtrans.UserPermissions = ((SystemSettings)((S50cSys18.GlobalSettings)system_settings).SystemSettings).User;
+                itemtrans.UserPermissions = ((SystemSettings)system_settings.SystemSettings).User;
                 foreach (DataRow rowLin in dttable.Rows)
                 {
                     if (DocumentType == DocumentTypeEnum.igDocSales)
                     {
-                        cust = ((DSOCustomer)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).CustomerProvider).GetCustomer(MSSDUtils.cConversions.sysStringToDouble(rowLin["EntityNumber"].ToString()), false, true, "", false);
+                        cust = ((DSOCustomer)((DSOFactory)dl_settings.DSOCache).CustomerProvider).GetCustomer(MSSDUtils.cConversions.sysStringToDouble(rowLin["EntityNumber"].ToString()), false, true, "", false);
                         if (cust == null) throw new Exception("O cliente não existe no Sage 50c");
-                        zone = ((DSOZone)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).ZoneProvider).GetZone(cust.ZoneID);
+                        zone = ((DSOZone)((DSOFactory)dl_settings.DSOCache).ZoneProvider).GetZone(cust.ZoneID);
                     }
 
                     if (DocumentType == DocumentTypeEnum.igDocPurchase)
                     {
-                        supp = ((DSOSupplier)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).SupplierProvider).GetSupplier(MSSDUtils.cConversions.sysStringToDouble(rowLin["EntityNumber"].ToString()), false);
+                        supp = ((DSOSupplier)((DSOFactory)dl_settings.DSOCache).SupplierProvider).GetSupplier(MSSDUtils.cConversions.sysStringToDouble(rowLin["EntityNumber"].ToString()), false);
                         if (supp == null) throw new Exception("O fornecedor não existe no Sage 50c");
-                        zone = ((DSOZone)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).ZoneProvider).GetZone(supp.ZoneID);
+                        zone = ((DSOZone)((DSOFactory)dl_settings.DSOCache).ZoneProvider).GetZone(supp.ZoneID);
                     }
                     // The party is set from each row in turn, so the last row decides it.
                     itemtrans.PartyID = MSSDUtils.cConversions.sysStringToDouble(rowLin["EntityNumber"].ToString());
@@ -340,7 +340,7 @@ namespace Sage50c
                         string sSalesmanRef = "";
                         SalesmanIDTypeEnum eSalesmanIDType = SalesmanIDTypeEnum.igSalesmanIDType_Unknown;
                         // Customer rows require the customer's salesman to exist in the ERP.
-                        trans.Salesman = ((DSOSalesman)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).SalesmanProvider).GetSalesman(cust.SalesmanId, ref sSalesmanRef, ref eSalesmanIDType);
+                        trans.Salesman = ((DSOSalesman)((DSOFactory)dl_settings.DSOCache).SalesmanProvider).GetSalesman(cust.SalesmanId, ref sSalesmanRef, ref eSalesmanIDType);
                         if (trans.Salesman == null)
                             throw new Exception("O Vendedor não existe no ERP!");
                         // An empty province or a zero locality leaves the document's own value
@@ -360,34 +360,34 @@ namespace Sage50c
                     }
 
                     trans.Zone = zone;
-                    trans.WorkstationStamp.SessionID = ((S50cSys18.TillSession)((S50cSys18.SystemSettings)((S50cSys18.GlobalSettings)system_settings).SystemSettings).TillSession).SessionID;
+                    trans.WorkstationStamp.SessionID = ((S50cSys18.TillSession)((S50cSys18.SystemSettings)system_settings.SystemSettings).TillSession).SessionID;
 
                     // The currency is checked on every row, so an empty or unknown code fails on
                     // the first row before anything is saved.
                     if (sMoeda == "")
                         throw new Exception("O parâmetro da moeda não foi preenchido!");
 
-                    if (((DSOCurrency)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).CurrencyProvider).CurrencyExists(sMoeda) == false)
+                    if (((DSOCurrency)((DSOFactory)dl_settings.DSOCache).CurrencyProvider).CurrencyExists(sMoeda) == false)
                         throw new Exception("O parâmetro da moeda não foi preenchido corretamente!");
 
-                    trans.BaseCurrency = ((DSOCurrency)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).CurrencyProvider).GetCurrency(sMoeda, "");
+                    trans.BaseCurrency = ((DSOCurrency)((DSOFactory)dl_settings.DSOCache).CurrencyProvider).GetCurrency(sMoeda, "");
                     trans.ContractReferenceNumber = rowLin["ExternalDocNum"].ToString();
 
                     if (sCabuser1 != "" && rowLin["CabUserField1"].ToString() != "")
                     {
-                        campo_extra = pProcessaCamposExtraDocs(KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, ((ItemTransaction)itemtrans.Transaction).TransDocNumber, rowLin["CabUserField1"].ToString(), sCabuser1, out sMsg);
+                        campo_extra = pProcessaCamposExtraDocs(KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, itemtrans.Transaction.TransDocNumber, rowLin["CabUserField1"].ToString(), sCabuser1, out sMsg);
                         if (sMsg != "") throw new Exception("Erro processamento dos campos extra: " + sMsg);
                         extras_list.Add(campo_extra);
                     }
                     if (sCabuser2 != "" && rowLin["CabUserField2"].ToString() != "")
                     {
-                        campo_extra = pProcessaCamposExtraDocs(KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, ((ItemTransaction)itemtrans.Transaction).TransDocNumber, rowLin["CabUserField2"].ToString(), sCabuser2, out sMsg);
+                        campo_extra = pProcessaCamposExtraDocs(KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, itemtrans.Transaction.TransDocNumber, rowLin["CabUserField2"].ToString(), sCabuser2, out sMsg);
                         if (sMsg != "") throw new Exception("Erro processamento dos campos extra: " + sMsg);
                         extras_list.Add(campo_extra);
                     }
                     if (sCabuser3 != "" && rowLin["CabUserField3"].ToString() != "")
                     {
-                        campo_extra = pProcessaCamposExtraDocs(KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, ((ItemTransaction)itemtrans.Transaction).TransDocNumber, rowLin["CabUserField3"].ToString(), sCabuser3, out sMsg);
+                        campo_extra = pProcessaCamposExtraDocs(KappsUtils.cAppUtils.sSeccao, KappsUtils.cAppUtils.sTipoDoc, itemtrans.Transaction.TransDocNumber, rowLin["CabUserField3"].ToString(), sCabuser3, out sMsg);
                         if (sMsg != "") throw new Exception("Erro processamento dos campos extra: " + sMsg);
                         extras_list.Add(campo_extra);
                     }
@@ -409,7 +409,7 @@ namespace Sage50c
 
                     Item item = new ItemClass();
                     bParam = false;
-                    item = ((DSOItem)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).ItemProvider).GetItem(rowLin["Ref"].ToString(), trans_detail.BaseCurrency, ref bParam, "");
+                    item = ((DSOItem)((DSOFactory)dl_settings.DSOCache).ItemProvider).GetItem(rowLin["Ref"].ToString(), trans_detail.BaseCurrency, ref bParam, "");
 
                     rowsCount++;
                     if (rowsCount == 1)
@@ -646,7 +646,7 @@ namespace Sage50c
                 documentseriesnumb.DocNumber = c_Nr;
 
                 documentseriesnumb_list.Add(documentseriesnumb);
-                ((DSODocumentSeries)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).DocumentSeriesProvider).SaveDocSeriesNumberList(documentseriesnumb_list, KappsUtils.cAppUtils.sTipoDoc, KappsUtils.cAppUtils.sTipoDoc);
+                ((DSODocumentSeries)((DSOFactory)dl_settings.DSOCache).DocumentSeriesProvider).SaveDocSeriesNumberList(documentseriesnumb_list, KappsUtils.cAppUtils.sTipoDoc, KappsUtils.cAppUtils.sTipoDoc);
 
                 // This builds the key of the generated document as type, space, series, slash and
                 // number, for example "FT A/42". It is stored in StampDocGer.
@@ -702,7 +702,7 @@ namespace Sage50c
             sMsg = "";
             try
             {
-                if (((SystemInfo)((SystemSettings)((S50cSys18.GlobalSettings)system_settings).SystemSettings).SystemInfo).UsePropertyItems
+                if (((SystemInfo)((SystemSettings)system_settings.SystemSettings).SystemInfo).UsePropertyItems
                       && item.PropertyEnabled)
                 {
                     // With property items on and enabled for the item, a lot code is required.
@@ -712,36 +712,36 @@ namespace Sage50c
                     // The comparison ignores case.
                     if (item.PropertyID1.Equals(codlote, StringComparison.InvariantCultureIgnoreCase))
                     {
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.ResetValues();
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.PropertyID1 = item.PropertyID1;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.PropertyID2 = item.PropertyID2;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.PropertyID3 = item.PropertyID3;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.ControlMode = item.PropertyControlMode;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.UseExpirationDate = item.PropertyUseExpirationDate;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.UseProductionDate = item.PropertyUseProductionDate;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.ExpirationDateControl = item.PropertyExpirationDateControl;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.MaximumQuantity = item.PropertyMaximumQuantity;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.UsePriceOnProp1 = item.UsePriceOnProp1;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.UsePriceOnProp2 = item.UsePriceOnProp2;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.UsePriceOnProp3 = item.UsePriceOnProp3;
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.ControlType = item.PropertyControlType;
+                        item_trans_detail.ItemProperties.ResetValues();
+                        item_trans_detail.ItemProperties.PropertyID1 = item.PropertyID1;
+                        item_trans_detail.ItemProperties.PropertyID2 = item.PropertyID2;
+                        item_trans_detail.ItemProperties.PropertyID3 = item.PropertyID3;
+                        item_trans_detail.ItemProperties.ControlMode = item.PropertyControlMode;
+                        item_trans_detail.ItemProperties.UseExpirationDate = item.PropertyUseExpirationDate;
+                        item_trans_detail.ItemProperties.UseProductionDate = item.PropertyUseProductionDate;
+                        item_trans_detail.ItemProperties.ExpirationDateControl = item.PropertyExpirationDateControl;
+                        item_trans_detail.ItemProperties.MaximumQuantity = item.PropertyMaximumQuantity;
+                        item_trans_detail.ItemProperties.UsePriceOnProp1 = item.UsePriceOnProp1;
+                        item_trans_detail.ItemProperties.UsePriceOnProp2 = item.UsePriceOnProp2;
+                        item_trans_detail.ItemProperties.UsePriceOnProp3 = item.UsePriceOnProp3;
+                        item_trans_detail.ItemProperties.ControlType = item.PropertyControlType;
 
                         // flag_tipo 0 takes Qty, 1 takes Qty2 and also sets the production and
                         // expiry dates, and any other value takes the accumulated quantity passed
                         // in.
                         if (flag_tipo == 0)
-                            ((ItemTransactionDetail)item_trans_detail).ItemProperties.PhysicalQty = MSSDUtils.cConversions.sysStringToDouble(dtLinha["Qty"].ToString()); //valor unico de qtd a por na linha
+                            item_trans_detail.ItemProperties.PhysicalQty = MSSDUtils.cConversions.sysStringToDouble(dtLinha["Qty"].ToString()); //valor unico de qtd a por na linha
                         else if (flag_tipo == 1)
-                            ((ItemTransactionDetail)item_trans_detail).ItemProperties.PhysicalQty = MSSDUtils.cConversions.sysStringToDouble(dtLinha["Qty2"].ToString()); //valor unico de qtd a por na linha
+                            item_trans_detail.ItemProperties.PhysicalQty = MSSDUtils.cConversions.sysStringToDouble(dtLinha["Qty2"].ToString()); //valor unico de qtd a por na linha
                         else
-                            ((ItemTransactionDetail)item_trans_detail).ItemProperties.PhysicalQty = dAcumulado2; //valor unico de qtd a por na linha
+                            item_trans_detail.ItemProperties.PhysicalQty = dAcumulado2; //valor unico de qtd a por na linha
 
-                        ((ItemTransactionDetail)item_trans_detail).ItemProperties.PropertyValue1 = dtLinha["Lot"].ToString();
+                        item_trans_detail.ItemProperties.PropertyValue1 = dtLinha["Lot"].ToString();
 
                         if (flag_tipo == 1)
                         {
-                            ((ItemTransactionDetail)item_trans_detail).ItemProperties.ProductionDate = MSSDUtils.cConversions.sysMSSDateTimeToDateTime(dtLinha["MovDate"].ToString() + dtLinha["MovTime"].ToString());
-                            ((ItemTransactionDetail)item_trans_detail).ItemProperties.ExpirationDate = MSSDUtils.cConversions.sysMSSDateToDateTime(dtLinha["Validade"].ToString());
+                            item_trans_detail.ItemProperties.ProductionDate = MSSDUtils.cConversions.sysMSSDateTimeToDateTime(dtLinha["MovDate"].ToString() + dtLinha["MovTime"].ToString());
+                            item_trans_detail.ItemProperties.ExpirationDate = MSSDUtils.cConversions.sysMSSDateToDateTime(dtLinha["Validade"].ToString());
                         }
                     }
                 }
@@ -771,31 +771,31 @@ namespace Sage50c
             ExtraField campo_extra = new ExtraFieldClass();
             try
             {
-                double i64_exfield_id = ((DsoConfExtraFields)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).ConfExtraFieldsProvider).FindExtraField(sCabuser, "Documents");
+                double i64_exfield_id = ((DsoConfExtraFields)((DSOFactory)dl_settings.DSOCache).ConfExtraFieldsProvider).FindExtraField(sCabuser, "Documents");
                 // A result of 0 means no extra field of that name exists for documents.
                 if (i64_exfield_id == 0)
                     throw new Exception(string.Format("O campo extra {0} dos documentos não existe no ERP.", sCabuser));
 
                 // The field id is narrowed to short, which the provider requires.
-                ConfExtraFields CEF = ((DsoConfExtraFields)((DSOFactory)((S50cDL18.GlobalSettings)dl_settings).DSOCache).ConfExtraFieldsProvider).GetConfExtraField((short)i64_exfield_id);
+                ConfExtraFields CEF = ((DsoConfExtraFields)((DSOFactory)dl_settings.DSOCache).ConfExtraFieldsProvider).GetConfExtraField((short)i64_exfield_id);
 
-                ((ExtraField)campo_extra).TransDocument = TPD;
-                ((ExtraField)campo_extra).TransSerial = SER;
-                ((ExtraField)campo_extra).TransDocNumber = dNumber;
-                ((ExtraField)campo_extra).ExtraFieldID = (int)i64_exfield_id;
+                campo_extra.TransDocument = TPD;
+                campo_extra.TransSerial = SER;
+                campo_extra.TransDocNumber = dNumber;
+                campo_extra.ExtraFieldID = (int)i64_exfield_id;
 
                 // The answer is stored by the field's kind. Number fields are converted to an
                 // integer and date fields are parsed, and a parse failure returns null with sMsg
                 // set.
                 if (CEF.TextField)
-                    ((ExtraField)campo_extra).TextAnswer = CabUserField;
+                    campo_extra.TextAnswer = CabUserField;
                 if (CEF.NumberField)
-                    ((ExtraField)campo_extra).NumberAnswer = MSSDUtils.cConversions.sysStringToInt(CabUserField);
+                    campo_extra.NumberAnswer = MSSDUtils.cConversions.sysStringToInt(CabUserField);
                 if (CEF.DataField)
-                    ((ExtraField)campo_extra).DateAnswer = DateTime.Parse(CabUserField);
+                    campo_extra.DateAnswer = DateTime.Parse(CabUserField);
 
-                ((ExtraField)campo_extra).BooleanAnswer = false;
-                ((ExtraField)campo_extra).MemoAnswer = "";
+                campo_extra.BooleanAnswer = false;
+                campo_extra.MemoAnswer = "";
             }
             catch (Exception ex)
             {
