@@ -277,8 +277,7 @@ namespace Sage50c
                 if (((DocumentsSeries)((DocumentsSeriesList)((SystemSettings)system_settings.SystemSettings).DocumentSeries)[KappsUtils.cAppUtils.sSeccao]).SeriesType != SeriesTypeEnum.igSeriesTypeExternal)
                     throw new Exception(string.Format("A série {0} não está configurada para ser externa", KappsUtils.cAppUtils.sSeccao));
 
-                DocumentTypeEnum DocumentType = unchecked((DocumentTypeEnum)(-1));
-                DocumentType = doc.TransDocType;
+                DocumentTypeEnum DocumentType = doc.TransDocType;
 
                 if ((DocumentType != DocumentTypeEnum.igDocSales) && (DocumentType != DocumentTypeEnum.igDocPurchase))
                     throw new Exception(string.Format("O documento {0} não é de compra/venda", KappsUtils.cAppUtils.sTipoDoc));
