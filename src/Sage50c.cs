@@ -272,8 +272,8 @@ namespace Sage50c
                 if (!((DocumentsSeriesList)((SystemSettings)system_settings.SystemSettings).DocumentSeries).IsInCollection(KappsUtils.cAppUtils.sSeccao))
                     throw new Exception(string.Format("A série {0} não existe ou não foi preenchida corretamente", KappsUtils.cAppUtils.sSeccao));
 
-                // Only an external series accepts a document number given from outside, and line
-                // 295 assigns that number itself.
+                // Only an external series accepts a document number given from outside, and this
+                // method assigns that number itself.
                 if (((DocumentsSeries)((DocumentsSeriesList)((SystemSettings)system_settings.SystemSettings).DocumentSeries)[KappsUtils.cAppUtils.sSeccao]).SeriesType != SeriesTypeEnum.igSeriesTypeExternal)
                     throw new Exception(string.Format("A série {0} não está configurada para ser externa", KappsUtils.cAppUtils.sSeccao));
 
